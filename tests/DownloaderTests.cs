@@ -139,6 +139,7 @@ public class DownloaderTests : IDisposable
 
         Run complete = new Run(NewDownloader("module.bin", Md5(_data)));
         Assert.Equal("Finished(end)", complete.Statuses.Last());
+        Assert.Equal(0, complete.Errors);
         Assert.Equal(_data, File.ReadAllBytes(_path));
         Assert.Equal("bytes=50000-", _ranges.Last());
 
