@@ -366,9 +366,10 @@ namespace DSS.UpdateManagerLibrary
             // 処理中止
             this.CancelDownload();
             // スレッド終了待ち
-            if (this._thread != null)
+            Thread thread = this._thread;
+            if (thread != null)
             {
-                this._thread.Join();
+                thread.Join();
             }
             // イベントを開放する
             this._cancelEvent.Close();
@@ -478,6 +479,7 @@ namespace DSS.UpdateManagerLibrary
                             {
                                 HttpWebResponse res = (HttpWebResponse)webEx.Response;
                                 HttpStatusCode statusCode = res.StatusCode;
+                                res.Close();
                                 if (statusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                                 {
                                     // _totalSizeをダウンロードされたサイズに書き換えて、正常終了とする
@@ -614,7 +616,7 @@ namespace DSS.UpdateManagerLibrary
                 httpRequest.Proxy = this._proxy;
                 httpRequest.Headers.Add("Pragma", "no-cache");
                 httpRequest.Headers.Add("Cache-Control", "no-cache");
-                httpRequest.AddRange((Int32)begin);
+                httpRequest.AddRange(begin);
                 // ----- HTTP1.0対応のため、KeepAliveを使用しない ------
                 httpRequest.KeepAlive = false;
             }

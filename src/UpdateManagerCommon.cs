@@ -137,6 +137,7 @@ namespace DSS.UpdateManagerLibrary
             if (_poll != null) { _poll.Join(); }
             if (_quit != null) { _quit.Close(); _quit = null; }
             if (_pipeReadySvrRecv != null) { _pipeReadySvrRecv.Close(); _pipeReadySvrRecv = null; }
+            if (_pipeDoneCliRecv != null) { _pipeDoneCliRecv.Close(); _pipeDoneCliRecv = null; }
             if (_remoteRunning != null) { _remoteRunning.Close(); _remoteRunning = null; }
         }
 
@@ -223,7 +224,7 @@ namespace DSS.UpdateManagerLibrary
                     Logger.Info("UpdateManagerCommon", "PollingThread", "CreatePipe ... OK");
                     //●受信通知
                     _pipeReadySvrRecv.Set();
-                    if (_pipe.ConnectOpen() == true)
+                    if (_quit.WaitOne(0, false) != true && _pipe.ConnectOpen() == true)
                     {
                         Logger.Info("UpdateManagerCommon", "PollingThread", "ConnectOpen ... OK");
                         //●受信準備完了
@@ -234,6 +235,7 @@ namespace DSS.UpdateManagerLibrary
                             Logger.Info("UpdateManagerCommon", "PollingThread", "recv: {0}", recv);
                             string result = parser.ParseCommand(recv);
                             Logger.Info("UpdateManagerCommon", "PollingThread", "send: {0}", result);
+                            _pipeDoneCliRecv.Reset();
                             _pipe.Write(result + '\n');
                             _pipeDoneCliRecv.WaitOne(5000, false);
                             Logger.Info("UpdateManagerCommon", "PollingThread", "DoneCliRecv ... OK");

@@ -143,6 +143,12 @@ public class DownloaderTests : IDisposable
         Assert.Equal(_data, File.ReadAllBytes(_path));
         Assert.Equal("bytes=50000-", _ranges.Last());
 
+        // 2 GiB を超える途中のファイルも、その長さから再開を求める
+        using (FileStream partial = File.OpenWrite(_path)) { partial.SetLength(int.MaxValue + 12346L); }
+        Run large = new Run(NewDownloader("module.bin", ""));
+        Assert.Equal("Finished(end)", large.Statuses.Last());
+        Assert.Equal("bytes=2147495993-", _ranges.Last());
+
         File.Delete(_path);
         Run wrongHash = new Run(NewDownloader("module.bin", Md5(new byte[] { 1 })));
         Assert.Equal("HashError(end)", wrongHash.Statuses.Last());

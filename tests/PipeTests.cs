@@ -51,6 +51,17 @@ public class PipeTests
             Assert.Equal(@"C:\Update\パッケージ\ABCDEF|stop.exe|restart.exe -s", server.Received);
             Assert.False(client.Execute("", "x", ""));
 
+            // 応答を読んだクライアントが受信完了を知らせるまで、サーバーは次の要求を待ち受けない
+            Assert.True(UpdateManagerCommon.WaitForReady(id, 5000));
+            NamedPipeMethod raw = new NamedPipeMethod();
+            raw.ConnectTo("Minoza-DSS-UpdateManager-" + id);
+            raw.Write("Execute\nab\nc\n");
+            Assert.Equal("True\n", raw.Read());
+            Assert.False(UpdateManagerCommon.WaitForReady(id, 1000));
+            UpdateManagerCommon.DoneReceiving(id);
+            Assert.True(UpdateManagerCommon.WaitForReady(id, 5000));
+            raw.Close();
+
             server.Stop();
             UpdateManagerCommon.UninitializeClient(client);
         }
