@@ -366,11 +366,7 @@ namespace DSS.UpdateManagerLibrary
             // 処理中止
             this.CancelDownload();
             // スレッド終了待ち
-            Thread thread = this._thread;
-            if (thread != null)
-            {
-                thread.Join();
-            }
+            this.Join();
             // イベントを開放する
             this._cancelEvent.Close();
         }
