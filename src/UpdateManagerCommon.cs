@@ -96,7 +96,7 @@ namespace DSS.UpdateManagerLibrary
         /// <returns>true:開始成功 / false:失敗</returns>
         public static Boolean InitializeServer(IUpdateManager stab, string id)
         {
-            Boolean HasError = false;
+            Boolean started = false;
             try
             {
                 string remoteRunName = string.Format("{0}-{1}-{2}", IPC_PORT_NAME_PREFIX, id, IPC_RUNNING_NAME);
@@ -115,15 +115,15 @@ namespace DSS.UpdateManagerLibrary
                     _poll = new Thread(new ThreadStart(PollingThread));
                     _poll.Name = "UpdateManagerCommon - PollingThread";
                     _poll.Start();
-                    HasError = true;
+                    started = true;
                 }
             }
             catch (Exception ex)
             {
-                HasError = false;
+                started = false;
                 Debug.WriteLine(ex.Message);
             }
-            return HasError;
+            return started;
         }
 
         /// <summary>サーバーの終了処理を行う。</summary>
@@ -349,8 +349,8 @@ namespace DSS.UpdateManagerLibrary
                 {
                     string req = string.Format("Execute\n{0}\n{1}\n{2}", updataPath, requestAppPath, dssRestartSwitch);
                     _pipe.Write(req);
-                    string xml = _pipe.Read();
-                    Boolean.TryParse(xml, out result);
+                    string res = _pipe.Read();
+                    Boolean.TryParse(res, out result);
                     DoneReceiving(_id);
                 }
                 return result;
