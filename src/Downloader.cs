@@ -533,7 +533,7 @@ namespace DSS.UpdateManagerLibrary
                 Trace.WriteLine("--- Downloaded ---");
                 if (hasError)
                 {
-                    #region ⑪ もし「_hasError」が真の場合は「_Faild_」状態でイベントを通知する
+                    #region ⑪ もし「hasError」が真の場合は「_Failed_」状態でイベントを通知する
                     this.ModifyDownloaderStatus(DownloaderStatus.Failed, this._failCount, true);
                     #endregion
                 }

@@ -286,7 +286,7 @@ namespace DSS.UpdateManagerLibrary
         {
             Logger.Info("UpdateManagerCommon", "GetDownloadFilePath", 
             "enter(packageName = '{0}', moduleName = '{1}', managementType = '{2}', currentVersion = '{3}', updateInfoUri = '{4}'",
-                packageName, moduleName, managementType, currentVersion, updateInfoUri, updateInfoUri);
+                packageName, moduleName, managementType, currentVersion, updateInfoUri);
 
             ModuleInformation obj = FindRemoteUpdata(packageName, moduleName, managementType, currentVersion, updateInfoUri);
 
